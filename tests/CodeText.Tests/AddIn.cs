@@ -37,30 +37,27 @@ INSERT INTO Entlassart VALUES ('12', 'Behandlung regulär beendet'), ('02', 'Beh
 INSERT INTO Fachabteilungen VALUES ('100', 'Innere Medizin'), ('010', 'Kinderheilkunde');
 INSERT INTO PEPP VALUES ('PA01A', 'Intelligenzstörung');";
 
-        public static readonly string Folder = Create();
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "AddIn");
         public static string DnaPath => Path.Combine(Folder, "CodeText-AddIn.dna");
 
         /// <summary>The database file as the add-in names it: folder, backslashes and all.</summary>
         public static string Database(string year) => Folder + @"\DB\Codes" + year + ".sqlite";
 
-        static string Create()
+        static AddIn()
         {
-            string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            string folder = Path.Combine(root, "AddIn");
-            Directory.CreateDirectory(folder);
-            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(root, true);
+            Directory.CreateDirectory(Folder);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(Path.GetDirectoryName(Folder), true);
             foreach (string file in new[] { "CodeText-AddIn.dna", "CodeText.dll" })
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Folder, file));
             string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DB", "schema.sql"));
             foreach (string year in new[] { "2021", "2022", "2023", "2024", "2025", "2026" })
             {
-                using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + folder + @"\DB\Codes" + year + ".sqlite"))
+                using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + Database(year)))
                 {
                     connection.Open();
                     new SQLiteCommand(schema + Rows, connection).ExecuteNonQuery();
                 }
             }
-            return folder;
         }
 
         /// <summary>Loads the add-in and its ribbon with the newest year selected.</summary>
