@@ -80,15 +80,17 @@ namespace CodeText
                 _connection.Dispose();
             }
             // A path that begins with a backslash is a network share path. Its leading backslash
-            // pair is doubled before it goes into the connection string.
-            if (_databasePath.StartsWith(@"\"))
+            // pair is doubled before it goes into the connection string; _databasePath itself
+            // stays as it is, so a later call doesn't double it again.
+            String databasePath = _databasePath;
+            if (databasePath.StartsWith(@"\"))
             {
-                _databasePath = @"\\" + _databasePath;
+                databasePath = @"\\" + databasePath;
             }
 
             // dbIndex selects the yearly file: 0 opens Codes2021.sqlite and 5 opens
             // Codes2026.sqlite. An index outside the array throws. The file is opened read-only.
-            _connString = "Data Source=" + _databasePath + "Codes" + dbNameIndex[dbIndex] + ".sqlite;Read Only=True;";
+            _connString = "Data Source=" + databasePath + "Codes" + dbNameIndex[dbIndex] + ".sqlite;Read Only=True;";
             _connection = new SQLiteConnection(_connString);
             try
             {
@@ -104,7 +106,7 @@ namespace CodeText
                 else
                     MeldungsText = "Ein unbekannter Fehler ist beim Öffnen der Datenbank aufgetreten" + " \r\nFehlerkode: " + ex.ErrorCode.ToString();
                 System.Windows.Forms.MessageBox.Show(MeldungsText, @"CodeText-Fehler", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-
+                return;
             }
 
             // Each command is prepared once per opened database and reused by every call; the
@@ -230,14 +232,12 @@ namespace CodeText
             return Regex.Replace(OPSCode, @"[^\w]", "").ToUpper();
         }
         /// <summary>
-        /// The prefix test is case-sensitive and runs before upper-casing, so only an upper-case
-        /// "ZE" is removed. "ZE01.01" becomes "0101", while "ze01" keeps its letters and becomes
-        /// "ZE01".
+        /// The prefix "ZE" is removed in any case, so "ZE01.01" and "ze01.01" both become "0101".
         /// </summary>
         private static String NormZE(String ZECode)
         {
             // Anfängliches "ZE" entfernen (falls angegeben)
-            if (ZECode.StartsWith("ZE"))
+            if (ZECode.StartsWith("ZE", StringComparison.OrdinalIgnoreCase))
             {
                 ZECode = ZECode.Substring(2, (ZECode.Length - 2));
             }

@@ -45,7 +45,7 @@ namespace CodeText
         {
             int dbVersion;
             // レジストリを開く
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("CodeText");
+            using RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"Software\CodeText");
             if (rk == null || rk.GetValue("DBVersion") == null)
             {
                 // With no stored choice yet, index 5, the last and newest entry, is selected.
@@ -59,8 +59,8 @@ namespace CodeText
                 if (dbVersion >=6 )
                 {
                     dbVersion = 5;  // バージョンが6以上なら5にする
-                    rk = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("CodeText");
-                    rk.SetValue("DBVersion", dbVersion);
+                    using RegistryKey rkWrite = Registry.CurrentUser.CreateSubKey(@"Software\CodeText");
+                    rkWrite.SetValue("DBVersion", dbVersion);
                 }
             }
             // Opening the database here means the selected database is opened when the ribbon
@@ -71,7 +71,7 @@ namespace CodeText
         // DB の選択
         public void drpCodeText_onAction (IRibbonControl control, string id, int index)
         {
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("CodeText");
+            using RegistryKey rk = Registry.CurrentUser.CreateSubKey(@"Software\CodeText");
             // The zero-based index is stored, not the id, which is index plus one.
             rk.SetValue("DBVersion", index);
             DataClass.OpenDB(index);

@@ -29,7 +29,7 @@ INSERT INTO GDRGData VALUES ('G67A', 0, 1.0, 4.5, 2, 0.2, 10, 0.05, 0.1);
 INSERT INTO GDRGData VALUES ('G67A', 1, 2.0, 6, 5, 0.1, 3, 0.5, 0.2);
 INSERT INTO GDRGData VALUES ('B01Z', 0, 0.5, 3, NULL, NULL, NULL, NULL, NULL);
 INSERT INTO MDC VALUES ('06', 'Krankheiten und Störungen der Verdauungsorgane');
-INSERT INTO ZE VALUES ('0101', 'Hämodialyse', 150.5), ('ZE01', 'Kode mit ZE', 1);
+INSERT INTO ZE VALUES ('0101', 'Hämodialyse', 150.5);
 INSERT INTO HDRG VALUES ('HD01A', 2500);
 INSERT INTO Leistungsgruppen VALUES ('LG01', 'Allgemeine Innere Medizin');
 INSERT INTO LGruppenNRW VALUES ('1.1', 'Allgemeine Innere Medizin NRW');
@@ -85,6 +85,8 @@ INSERT INTO PEPP VALUES ('PA01A', 'Intelligenzstörung');";
             }
             finally
             {
+                // Under Mono, closing a key ends every open handle to it, and the add-in closes its own.
+                key = Registry.CurrentUser.CreateSubKey(@"Software\CodeText");
                 if (!existed) Registry.CurrentUser.DeleteSubKeyTree(@"Software\CodeText");
                 else if (found == null) key.DeleteValue("DBVersion", false);
                 else key.SetValue("DBVersion", found);

@@ -9,9 +9,9 @@ namespace CodeText.Tests
     public class RuleTests
     {
         [Fact]
-        public void ZEPrefixIsRemovedOnlyInUpperCase()
+        public void ZEPrefixIsRemovedInAnyCase()
         {
-            Assert.Equal("Kode mit ZE", AddIn.Load().Input("=ZEText(\"ze01\")"));
+            Assert.Equal("Hämodialyse", AddIn.Load().Input("=ZEText(\"ze01.01\")"));
         }
 
         [Fact]
