@@ -99,9 +99,8 @@ namespace CodeText
             catch (SQLiteException ex)
             {
                 String MeldungsText;
-                // SQLite result code 14 is SQLITE_CANTOPEN, which is returned when the file is
-                // missing or cannot be reached.
-                if (ex.ErrorCode==14)
+                // CantOpen is returned when the file is missing or cannot be reached.
+                if (ex.ResultCode == SQLiteErrorCode.CantOpen)
                     MeldungsText = @"Die Datenbank wurde nicht gefunden. " + "\r\nBitte überprüfen Sie die Installation! \r\nPfad: " + _databasePath;
                 else
                     MeldungsText = "Ein unbekannter Fehler ist beim Öffnen der Datenbank aufgetreten" + " \r\nFehlerkode: " + ex.ErrorCode.ToString();

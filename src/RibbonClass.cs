@@ -54,9 +54,9 @@ namespace CodeText
             else
             { 
                 dbVersion = (int)rk.GetValue("DBVersion");
-                // The stored value is also the drop-down index, so anything from 6 up lies outside
-                // the CNT_DB items; it falls back to the newest entry and is written back.
-                if (dbVersion >=6 )
+                // The stored value is also the drop-down index, so anything from CNT_DB up lies
+                // outside the items; it falls back to the newest entry and is written back.
+                if (dbVersion >= CNT_DB)
                 {
                     dbVersion = 5;  // バージョンが6以上なら5にする
                     using RegistryKey rkWrite = Registry.CurrentUser.CreateSubKey(@"Software\CodeText");
