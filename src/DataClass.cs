@@ -572,11 +572,11 @@ namespace CodeText
                     returnValue = "23";
                     break;
                 default:
-                    // Letters map by their distance from a fixed base: 'B' - 65 = 1 gives "01" and
-                    // 'J' gives "09"; 'K' - 75 = 0 gives "10" and 'R' gives "17". Any character
+                    // Letters map by their distance from a fixed base: 'B' - 'A' = 1 gives "01" and
+                    // 'J' gives "09"; 'K' - 'K' = 0 gives "10" and 'R' gives "17". Any character
                     // outside the cases and ranges, such as the digits 0 to 6, gives #VALUE!.
-                    if (MDCCode >= 'B' && MDCCode <= 'J') returnValue = "0" + (MDCCode - 65).ToString();
-                    else if (MDCCode >= 'K' && MDCCode <= 'R') returnValue = "1" + (MDCCode - 75).ToString();
+                    if (MDCCode >= 'B' && MDCCode <= 'J') returnValue = "0" + (MDCCode - 'A').ToString();
+                    else if (MDCCode >= 'K' && MDCCode <= 'R') returnValue = "1" + (MDCCode - 'K').ToString();
                     else return ExcelError.ExcelErrorValue;
                     break;
             }
