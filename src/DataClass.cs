@@ -382,21 +382,21 @@ namespace CodeText
 
             _drg_BReffCommand.Parameters["@Code"].Value = DRGKode;
             _drg_BReffCommand.Parameters["@Abteilungsart"].Value = Abteilungsart;
-            using (SQLiteDataReader sQLiteDataReader = _drg_BReffCommand.ExecuteReader())
+            using (SQLiteDataReader reader = _drg_BReffCommand.ExecuteReader())
             {
                 // Read comes first and HasRows reports on the whole result set, so an unknown code
                 // or department type gives #VALUE!.
-                sQLiteDataReader.Read();
-                if (!sQLiteDataReader.HasRows) return ExcelError.ExcelErrorValue;
+                reader.Read();
+                if (!reader.HasRows) return ExcelError.ExcelErrorValue;
                 // BR and MVWD are read without a null test, so every matching GDRGData row must
                 // carry both.
-                BR = sQLiteDataReader.GetDouble(0);
-                MVWD = sQLiteDataReader.GetDouble(1);
-                if (!sQLiteDataReader.IsDBNull(2)) UGVWD = sQLiteDataReader.GetInt32(2);
-                if (!sQLiteDataReader.IsDBNull(3)) UGDIFF = sQLiteDataReader.GetDouble(3);
-                if (!sQLiteDataReader.IsDBNull(4)) OGVWD = sQLiteDataReader.GetInt32(4);
-                if (!sQLiteDataReader.IsDBNull(5)) OGDIFF = sQLiteDataReader.GetDouble(5);
-                if (!sQLiteDataReader.IsDBNull(6)) V_LOS = sQLiteDataReader.GetDouble(6);
+                BR = reader.GetDouble(0);
+                MVWD = reader.GetDouble(1);
+                if (!reader.IsDBNull(2)) UGVWD = reader.GetInt32(2);
+                if (!reader.IsDBNull(3)) UGDIFF = reader.GetDouble(3);
+                if (!reader.IsDBNull(4)) OGVWD = reader.GetInt32(4);
+                if (!reader.IsDBNull(5)) OGDIFF = reader.GetDouble(5);
+                if (!reader.IsDBNull(6)) V_LOS = reader.GetDouble(6);
             }
 
             if (Verlegung)
