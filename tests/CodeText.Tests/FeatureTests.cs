@@ -4,9 +4,9 @@ using Xunit;
 namespace CodeText.Tests
 {
     /// <summary>
-    /// One test for each job the add-in offers, through the Excel stand-in.
+    /// One test for each feature of the add-in, through the Excel stand-in.
     /// </summary>
-    public class JobTests
+    public class FeatureTests
     {
         [Fact]
         public void AutoOpenShowsDescriptionsAndAutoCloseHidesThem()
